@@ -1,0 +1,5 @@
+namespace Melviren.PreProcessFilesBuildTask {
+    public interface ICustomTypeHandler {
+        bool Register(out string message);
+    }
+}
