@@ -6,6 +6,9 @@ using System.Diagnostics;
 using System.Reflection;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
+using System.Linq;
 using Melviren.UpdateDictionary.AssemblyScan;
 
 
@@ -18,7 +21,7 @@ namespace Melviren.CheckSdkUsage
 
         public DebugHelper(string assembly)
         {
-            _assemblyDef = AssemblyFactory.GetAssembly(assembly);
+            _assemblyDef = AssemblyDefinition.ReadAssembly(assembly);
             if (Type.GetType("Mono.Runtime", false) == null)
             {
                 LoadCecilPdb(assembly);
@@ -26,8 +29,8 @@ namespace Melviren.CheckSdkUsage
         }
         private void LoadCecilPdb(string assembly)
         {
-            Mono.Cecil.Pdb.PdbFactory debugFactory = new Mono.Cecil.Pdb.PdbFactory();
-            _reader = debugFactory.CreateReader(_assemblyDef.MainModule, assembly);
+            Mono.Cecil.Pdb.PdbReaderProvider debugFactory = new Mono.Cecil.Pdb.PdbReaderProvider();
+            _reader = debugFactory.GetSymbolReader(_assemblyDef.MainModule, assembly);
         }
         internal struct DebugInfo
         {
@@ -83,7 +86,7 @@ namespace Melviren.CheckSdkUsage
             int last = member.LastIndexOf('.');
             string typeName = member.Substring(0, last);
             typeName = typeName.TrimEnd('.');
-            TypeDefinition typedef = _assemblyDef.MainModule.Types[typeName];
+            TypeDefinition typedef = _assemblyDef.MainModule.GetType(typeName);
             if (typedef == null) return new DebugInfo();
             string memberName = member.Replace(typeName + ".", "");
             foreach (PropertyDefinition prop in typedef.Properties)
@@ -112,7 +115,7 @@ namespace Melviren.CheckSdkUsage
                     }
                 }
             }
-            foreach (MethodDefinition method in typedef.Constructors)
+            foreach (MethodDefinition method in typedef.GetConstructors())
             {
                 if (method.Name == memberName)
                 {
@@ -172,7 +175,7 @@ namespace Melviren.CheckSdkUsage
                 {
                     instructionByOffset.Add(i.Offset, i);
                 }
-                _reader.Read(method.Body, instructionByOffset);
+                _reader.Read(method.Body, offset => instructionByOffset[offset]);
                 foreach (Instruction i in instructionByOffset.Values)
                 {
                     if (i.Operand != null && !string.IsNullOrEmpty(i.Operand.ToString()))
@@ -230,18 +233,18 @@ namespace Melviren.CheckSdkUsage
 
         internal DebugInfo GetDebugInfoForType(string from, string relation, string referenced)
         {
-            TypeDefinition typedef = _assemblyDef.MainModule.Types[from];
+            TypeDefinition typedef = _assemblyDef.MainModule.GetType(from);
             //try without the method on the end of the fully qualified method name
             if (typedef == null)
             {
-                typedef = _assemblyDef.MainModule.Types[from.Substring(0, from.LastIndexOf('.'))];
+                typedef = _assemblyDef.MainModule.GetType(from.Substring(0, from.LastIndexOf('.')));
             }
             if (typedef == null || _reader == null)
             {
                 return new DebugInfo();
             }
             //try the constructor first.
-            DebugInfo info = GetDebugInfoForMethod(typedef.Constructors[0], referenced, true);
+            DebugInfo info = GetDebugInfoForMethod(typedef.GetConstructors().First(), referenced, true);
             //That failed, let's try looking the entire type.
             if (string.IsNullOrEmpty(info.document))
             {
@@ -265,7 +268,7 @@ namespace Melviren.CheckSdkUsage
         internal DebugInfo GetDebugInfoForType(TypeDefinition typedef, string referenced)
         {
             //try the constructor first.
-            DebugInfo info = GetDebugInfoForMethod(typedef.Constructors[0], referenced, true);
+            DebugInfo info = GetDebugInfoForMethod(typedef.GetConstructors().First(), referenced, true);
             //That failed, let's try looking the entire type.
             if (string.IsNullOrEmpty(info.document))
             {
@@ -309,8 +312,7 @@ namespace Melviren.CheckSdkUsage
         
         internal void Register(string assembly)
         {
-            AssemblyDefinition definition = ReflectionHelpers.OpenAssembly(assembly);            
-            definition.Resolver = _resolver;
+            AssemblyDefinition definition = AssemblyDefinition.ReadAssembly(assembly, new ReaderParameters { AssemblyResolver = _resolver });
 
             string location = Path.GetDirectoryName(assembly);
             if (Array.IndexOf(_resolver.GetSearchDirectories(), location) < 0)
@@ -321,7 +323,7 @@ namespace Melviren.CheckSdkUsage
             {
                 if (SupportLevelProvider.IsInternalNamespaceAttribute(a))
                 {
-                    _internalNamespaceSet[(string)a.ConstructorParameters[0]] = true;
+                    _internalNamespaceSet[(string)a.ConstructorArguments[0].Value] = true;
                 }
             }
             foreach (TypeDefinition def in definition.MainModule.Types)
@@ -371,7 +373,7 @@ namespace Melviren.CheckSdkUsage
             throw new InvalidOperationException(string.Format("Did not find type {0}.{1} in assembly {2}", ns, type, assembly.Name));
         }
 
-        public CustomAttributeCollection GetAssemblyAttributes(string @namespace)
+        public Collection<CustomAttribute> GetAssemblyAttributes(string @namespace)
         {
             AssemblyDefinition definition = _assemblies[@namespace];
             return definition.CustomAttributes;
@@ -407,6 +409,12 @@ namespace Melviren.CheckSdkUsage
                     Console.WriteLine("Unexpected argument {0}", arg);
                     return 2;
                 }
+            }
+
+            if (check.InstallPath == null || check.AddinAssembly == null)
+            {
+                Console.WriteLine("Usage: CheckSdkUsage /install:<framework dir> [/ansysinternal] <addin.dll>");
+                return 2;
             }
 
             bool success = check.Check();

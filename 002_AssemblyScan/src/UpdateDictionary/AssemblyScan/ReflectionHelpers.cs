@@ -49,12 +49,12 @@ namespace Melviren.UpdateDictionary.AssemblyScan
 
         public static AssemblyDefinition OpenAssembly(string file)
         {
-            AssemblyDefinition ad = AssemblyFactory.GetAssembly(file);
+            AssemblyDefinition ad = AssemblyDefinition.ReadAssembly(file, new ReaderParameters { AssemblyResolver = new DefaultAssemblyResolver() });
 
-            ((BaseAssemblyResolver)ad.Resolver).AddSearchDirectory(System.IO.Path.GetDirectoryName(file));
+            ((BaseAssemblyResolver)ad.MainModule.AssemblyResolver).AddSearchDirectory(System.IO.Path.GetDirectoryName(file));
 
             foreach (string searchPath in _defaultSearchPaths)
-                ((BaseAssemblyResolver)ad.Resolver).AddSearchDirectory(searchPath);
+                ((BaseAssemblyResolver)ad.MainModule.AssemblyResolver).AddSearchDirectory(searchPath);
 
             return ad;
         }

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
-using Mono.Cecil.Binary;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 using System.Reflection;
 
 namespace Melviren.CheckSdkUsage
@@ -20,7 +21,7 @@ namespace Melviren.CheckSdkUsage
     public interface ITypeSource
     {
         TypeDefinition OpenType(string @namespace, string type);
-        CustomAttributeCollection GetAssemblyAttributes(string @namespace);
+        Collection<CustomAttribute> GetAssemblyAttributes(string @namespace);
 
         IAssemblyResolver GetAssemblyResolver();
     }
@@ -86,29 +87,24 @@ namespace Melviren.CheckSdkUsage
             return this.combinedSupportLevelFromAttributes(typeref.Resolve().CustomAttributes);
          }
 
-        private SupportLevel combinedSupportLevelFromAttributes(params CustomAttributeCollection[] customAttributeCollections)
+        private SupportLevel combinedSupportLevelFromAttributes(params Collection<CustomAttribute>[] customAttributeCollections)
         {
             SupportLevel combinedLevel = SupportLevel.Sdk;
 
-            foreach (CustomAttributeCollection customAttributeCollection in customAttributeCollections)
+            foreach (Collection<CustomAttribute> customAttributeCollection in customAttributeCollections)
             {
                 SupportLevel level = SupportLevel.FrameworkInternal;
                 foreach (CustomAttribute attr in customAttributeCollection)
                 {
                     if (IsPublishedAttribute((attr)))
                     {
-                        if (!attr.Resolved)
+                        if (attr.Fields.Any(f => f.Name == "Level"))
                         {
-                            attr.Constructor.DeclaringType.Module.Assembly.Resolver = _source.GetAssemblyResolver();
-                            attr.Resolve();
+                            level = (SupportLevel)attr.Fields.First(f => f.Name == "Level").Argument.Value;
                         }
-                        if (attr.Fields.Contains("Level"))
+                        else if (attr.ConstructorArguments.Count > 0)
                         {
-                            level = (SupportLevel)attr.Fields["Level"];
-                        }
-                        else if (attr.ConstructorParameters.Count > 0)
-                        {
-                            level = (SupportLevel)attr.ConstructorParameters[0];
+                            level = (SupportLevel)attr.ConstructorArguments[0].Value;
                         }
                         else
                         {
@@ -157,7 +153,7 @@ namespace Melviren.CheckSdkUsage
             // when looking for .ctor, the first constructor is used
             if (member == ".ctor") 
             {
-                foreach (MethodDefinition mdef in typeDef.Constructors)
+                foreach (MethodDefinition mdef in typeDef.GetConstructors())
                 {
                     return this.MemberSupportLevel(mdef);
                 }
@@ -398,7 +394,7 @@ namespace Melviren.CheckSdkUsage
             foreach (CustomAttribute attr in _source.GetAssemblyAttributes(ns))
             {
                 if (IsInternalNamespaceAttribute(attr)
-                    && (string)attr.ConstructorParameters[0] == ns)
+                    && (string)attr.ConstructorArguments[0].Value == ns)
                 {
                     return true;
                 }
@@ -538,7 +534,7 @@ namespace Melviren.CheckSdkUsage
         {
             MethodDefinition methodDef = null;
             TypeDefinition typeDef = _source.OpenType(GetMemberTypeNamespace(constructorInfo), GetMemberTypeName(constructorInfo));
-            foreach (MethodDefinition m in typeDef.Constructors)
+            foreach (MethodDefinition m in typeDef.GetConstructors())
             {
                 if (m.Name == constructorInfo.Name && HasMatchingParameters(m, constructorInfo.GetParameters()))
                 {

@@ -163,22 +163,19 @@ namespace Melviren.UpdateDictionary
             {
                 case "GuiOperationAttribute":
                     {
-                        if (!attrObj.Resolved && attrObj.ConstructorParameters.Count == 0) { attrObj.Resolve(); }
-                        object name = attrObj.ConstructorParameters[0];
+                        object name = attrObj.ConstructorArguments[0].Value;
                         strings.Add(new Entry(name.ToString(), context, getComment(attrObj)));
                     }
                     break;
                 case "ContextMenuEntryAttribute":
                     {
-                        if (!attrObj.Resolved && attrObj.Properties.Count == 0) { attrObj.Resolve(); }
-                        object menuText = attrObj.Properties["MenuLocationString"];
+                        object menuText = getProperty(attrObj, "MenuLocationString");
                         if (menuText != null) { strings.Add(new Entry(menuText.ToString(), context, getComment(attrObj))); }
                     }
                     break;
                 case "MenuEntryAttribute":
                     {
-                        if (!attrObj.Resolved && attrObj.ConstructorParameters.Count == 0) { attrObj.Resolve(); }
-                        string menuText = attrObj.ConstructorParameters[0] as string;
+                        string menuText = attrObj.ConstructorArguments[0].Value as string;
                         if (!string.IsNullOrEmpty(menuText))
                         {
                             foreach (string subMenu in menuText.Split(','))
@@ -217,20 +214,46 @@ namespace Melviren.UpdateDictionary
         private string getComment(CustomAttribute attrObj)
         {
             string comment = null;
-            object attrComment = attrObj.Properties["LocalizationComment"];
+            object attrComment = getProperty(attrObj, "LocalizationComment");
             if (attrComment != null) { comment = attrComment.ToString(); }
             return comment;
         }
 
+        // The value of the attribute's named property, null when it is not set; an array comes as object[].
+        private static object getProperty(CustomAttribute attrObj, string name)
+        {
+            foreach (CustomAttributeNamedArgument property in attrObj.Properties)
+            {
+                if (property.Name == name)
+                {
+                    return argumentValue(property.Argument.Value);
+                }
+            }
+            return null;
+        }
+
+        private static object argumentValue(object value)
+        {
+            CustomAttributeArgument[] items = value as CustomAttributeArgument[];
+            if (items != null)
+            {
+                return Array.ConvertAll(items, item => argumentValue(item.Value));
+            }
+            if (value is CustomAttributeArgument)
+            {
+                return argumentValue(((CustomAttributeArgument)value).Value);
+            }
+            return value;
+        }
+
         private void handleToolbarButtonAttribute(CustomAttribute attrObj, string context)
         {
-            if (!attrObj.Resolved && attrObj.ConstructorParameters.Count == 0) { attrObj.Resolve(); }
-            if (attrObj.ConstructorParameters.Count >= 3)
+            if (attrObj.ConstructorArguments.Count >= 3)
             {
-                object tipText = attrObj.ConstructorParameters[2];
+                object tipText = attrObj.ConstructorArguments[2].Value;
                 strings.Add(new Entry(tipText.ToString(), context, getComment(attrObj)));
             }
-            object attrTipText = attrObj.Properties["ToolTipText"];
+            object attrTipText = getProperty(attrObj, "ToolTipText");
             if (attrTipText != null)
             {
                 strings.Add(new Entry(attrTipText.ToString(), context, getComment(attrObj)));
@@ -239,22 +262,21 @@ namespace Melviren.UpdateDictionary
 
         private void handleToolbarComboBoxAttribute(CustomAttribute attrObj, string context)
         {
-            if (!attrObj.Resolved && attrObj.ConstructorParameters.Count == 0) { attrObj.Resolve(); }
 
-            if (attrObj.ConstructorParameters.Count >= 2)
+            if (attrObj.ConstructorArguments.Count >= 2)
             {
-                object options = attrObj.ConstructorParameters[1];
+                object options = attrObj.ConstructorArguments[1].Value;
                 if (options is string)
                 {
                     strings.Add(new Entry(options.ToString(), context, getComment(attrObj)));
                 }
-                else if (attrObj.ConstructorParameters.Count >= 3)
+                else if (attrObj.ConstructorArguments.Count >= 3)
                 {
-                    strings.Add(new Entry(attrObj.ConstructorParameters[2].ToString(), context, getComment(attrObj)));
+                    strings.Add(new Entry(attrObj.ConstructorArguments[2].Value.ToString(), context, getComment(attrObj)));
                 }
             }
 
-            object attrTipText = attrObj.Properties["ToolTipText"];
+            object attrTipText = getProperty(attrObj, "ToolTipText");
             if (attrTipText != null)
             {
                 strings.Add(new Entry(attrTipText.ToString(), context, getComment(attrObj)));
@@ -275,10 +297,9 @@ namespace Melviren.UpdateDictionary
 
         void handleSpecDerivedAttribute(CustomAttribute attrObj, string context)
         {
-            if (!attrObj.Resolved && attrObj.ConstructorParameters.Count == 0) { attrObj.Resolve(); }
-            if (attrObj.Properties.Contains("Label"))
+            if (getProperty(attrObj, "Label") != null)
             {
-                object label = attrObj.Properties["Label"];
+                object label = getProperty(attrObj, "Label");
                 if (label != null)
                 {
                     strings.Add(new Entry(label.ToString(), context, getComment(attrObj)));
@@ -288,22 +309,21 @@ namespace Melviren.UpdateDictionary
 
         void handleSpecAttribute(CustomAttribute attrObj, string context, TypeReference fromType)
         {
-            if (!attrObj.Resolved && attrObj.ConstructorParameters.Count == 0) { attrObj.Resolve(); }
 
-            object label = attrObj.Properties["Label"];
+            object label = getProperty(attrObj, "Label");
             if (label != null)
             {
                 strings.Add(new Entry(label.ToString(), context, getComment(attrObj)));
             }
-            object p1 = attrObj.Properties["Group"];
+            object p1 = getProperty(attrObj, "Group");
             if (p1 != null)
             {
                 strings.Add(new Entry(p1.ToString(), context, getComment(attrObj)));
             }
-            object opts = attrObj.Properties["OptionLabels"];
-            if (opts == null && attrObj.Properties["Options"] != null) 
+            object opts = getProperty(attrObj, "OptionLabels");
+            if (opts == null && getProperty(attrObj, "Options") != null) 
             { 
-                opts = attrObj.Properties["Options"]; 
+                opts = getProperty(attrObj, "Options"); 
             };
 
             if (opts != null)
