@@ -63,8 +63,9 @@ namespace Melviren.CheckSdkUsage
 
         private bool IsFrameworkType(TypeReference type)
         {
-            AssemblyNameReference scope = type.GetElementType().Scope as AssemblyNameReference;
-            return scope != null && _frameworkAssemblies.ContainsKey(scope.Name);
+            TypeReference element = type.GetElementType();
+            string assembly = element.Scope is ModuleDefinition ? element.Module.Assembly.Name.Name : element.Scope.Name;
+            return _frameworkAssemblies.ContainsKey(assembly);
         }
 
         private void CheckType(TypeReference type, string user, string how, DebugHelper.DebugInfo where)

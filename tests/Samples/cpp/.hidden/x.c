@@ -1,0 +1,1 @@
+const char* hidden = MelvirenFormatMsg("hidden");
