@@ -110,6 +110,7 @@ namespace Melviren.Tests
 
             string cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = addinDir;
+            ReflectionHelpers.DefaultSearchPaths.Clear();
             try
             {
                 Assert.Throws<AssemblyResolutionException>(() => canvas());
