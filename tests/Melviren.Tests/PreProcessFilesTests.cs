@@ -23,22 +23,22 @@ namespace Melviren.Tests
         public void XbuildRunsTheGeneratorThroughTheTask()
         {
             string dir = Run.NewDir();
-            File.WriteAllText(Path.Combine(dir, "first.txt"), "one\nWARN check this\n");
+            File.WriteAllText(Path.Combine(dir, "first.txt"), "one\nTODO check this\n");
             File.WriteAllText(Path.Combine(dir, "second.txt"), "two\n");
             string args = string.Format("\"{0}\" /p:TaskDir={1}/ /p:InputDir={2}", Run.Sample("Samples/Generate.proj"), Run.BinDir, dir);
 
             string output;
             Assert.True(Run.Process("xbuild", args, out output) == 0, output);
-            Assert.Contains("first.txt(2,3): warning SG001: WARN check this (Sample)", output);
-            Assert.Contains("SampleGenerator.CopyGenerator created 2 additional source files.", output);
+            Assert.Contains("first.txt(2,1): warning GEN001: TODO check this in Sample", output);
+            Assert.Contains("Example.HeaderGenerator created 2 additional source files.", output);
             string created = output.Substring(output.IndexOf("Created: "));
-            Assert.Contains(dir + "/out/first.g.txt", created.Substring(0, created.IndexOf('\n')));
-            Assert.Contains(dir + "/out/second.g.txt", created.Substring(0, created.IndexOf('\n')));
-            Assert.Equal("two\n", File.ReadAllText(Path.Combine(dir, "out/second.g.txt")));
+            Assert.Contains(dir + "/out/first.g.cs", created.Substring(0, created.IndexOf('\n')));
+            Assert.Contains(dir + "/out/second.g.cs", created.Substring(0, created.IndexOf('\n')));
+            Assert.StartsWith("// generated from", File.ReadAllText(Path.Combine(dir, "out/second.g.cs")));
 
-            File.WriteAllText(Path.Combine(dir, "third.txt"), "FAIL broken\n");
+            File.WriteAllText(Path.Combine(dir, "third.txt"), "ERROR broken\n");
             Assert.NotEqual(0, Run.Process("xbuild", args, out output));
-            Assert.Contains("third.txt(1,1): error SG002: FAIL broken", output);
+            Assert.Contains("third.txt(1,1): error GEN002: ERROR broken", output);
         }
 
         [Fact]
