@@ -262,7 +262,6 @@ namespace Melviren.UpdateDictionary
 
         private void handleToolbarComboBoxAttribute(CustomAttribute attrObj, string context)
         {
-
             if (attrObj.ConstructorArguments.Count >= 2)
             {
                 object options = attrObj.ConstructorArguments[1].Value;
@@ -309,7 +308,6 @@ namespace Melviren.UpdateDictionary
 
         void handleSpecAttribute(CustomAttribute attrObj, string context, TypeReference fromType)
         {
-
             object label = getProperty(attrObj, "Label");
             if (label != null)
             {
