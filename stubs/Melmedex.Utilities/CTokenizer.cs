@@ -101,7 +101,8 @@ namespace Melmedex.Utilities
                 _position++;
                 while (_position < _expression.Length && _expression[_position] != ch && _expression[_position] != '\n')
                 {
-                    _position += _expression[_position] == '\\' ? 2 : 1;
+                    int step = StartsWith("\\\r\n") ? 3 : _expression[_position] == '\\' ? 2 : 1;
+                    Advance(Math.Min(_position + step, _expression.Length));
                 }
                 _position = Math.Min(_position + 1, _expression.Length);
             }

@@ -87,7 +87,7 @@ namespace Melviren.Tests
             string[] expected =
             {
                 "if branch", "else branch", "true choice", "false choice", "in loop", "case one", "case two", "default case",
-                "in try {0}", "in catch", "in finally", "kept in a fifth local", "a comment", "another comment"
+                "in try {0}", "in catch", "kept for the catch", "in finally", "set in the try", "kept in a fifth local", "a comment", "another comment"
             };
             Assert.Empty(expected.Except(found));
             Assert.Single(found, "in loop");
@@ -114,6 +114,9 @@ namespace Melviren.Tests
             try
             {
                 Assert.Throws<AssemblyResolutionException>(() => canvas());
+                RecordingVisitor visitor = new RecordingVisitor();
+                Assert.False(new ScanAssembly(visitor).Scan(Path.Combine(addinDir, "SampleAddin.dll")));
+                Assert.Contains("SampleAddin.Sketch calls Canvas.get_Name", visitor.Calls);
                 ReflectionHelpers.DefaultSearchPaths.Add(frameworkDir);
                 Assert.Equal("SampleFramework.Canvas", canvas().FullName);
             }

@@ -62,6 +62,8 @@ namespace Melviren.Tests
             ScanCppSource scanner = new ScanCppSource(new FindDictStrings());
             ArgumentException ex = Assert.Throws<ArgumentException>(() => scanner.Scan("int a;\nx = MelvirenFormatMsg(\"a\", count);", "f.cpp"));
             Assert.Contains("line 2", ex.Message);
+            ex = Assert.Throws<ArgumentException>(() => scanner.Scan("s = \"a\\\nb\";\nx = MelvirenFormatMsg(\"a\", count);", "f.cpp"));
+            Assert.Contains("line 3", ex.Message);
             Assert.Throws<ArgumentException>(() => scanner.Scan("MelvirenFormatMsg;", "f.cpp"));
             Assert.Throws<ArgumentException>(() => scanner.Scan("MelvirenFormatMsg(count)", "f.cpp"));
         }

@@ -13,4 +13,9 @@ namespace SampleAddin
             SampleFramework.Internal.Secret.Peek();
         }
     }
+
+    public class Sketch : Canvas
+    {
+        public override string ToString() { return Name; }
+    }
 }

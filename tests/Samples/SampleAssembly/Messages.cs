@@ -28,17 +28,20 @@ namespace SampleAssembly
                 case 2: s += Message.Format("case two"); break;
                 default: s += Message.Format("default case"); break;
             }
+            string beforeTry = "kept for the catch", inTry = null;
             try
             {
                 s += Message.Format("in try {0}", n);
+                inTry = "set in the try";
             }
             catch (ArgumentException)
             {
-                s += Message.Format("in catch");
+                s += Message.Format("in catch") + Message.Format(beforeTry);
             }
             finally
             {
                 Message.MarkAsTranslatable("in finally");
+                Message.MarkAsTranslatable(inTry);
             }
             string a = "a", b = "b", c = "c", d = "d";
             string kept = "kept in a fifth local";

@@ -16,30 +16,34 @@ namespace Melviren.UpdateDictionary.AssemblyScan
         /// <summary>
         /// Follows one path through the body from inst. exception, when given, is pushed first (the caught
         /// exception of a handler block). Each conditional branch and switch target is followed by a fork,
-        /// once; the blocks that start at handlerStarts are followed too.
+        /// once; so is each block that starts at handlerStarts, with the locals of the first path that
+        /// reaches the instruction before it (the end of its try block).
         /// </summary>
         private void ExecuteFrom(Instruction inst, DataPiece exception, int depth, Dictionary<int, Ignored> handlerStarts)
         {
+            if (depth == 0)
+            {
+                // The whole body first; then, from the entry, the blocks that no path got next to (a filter's handler).
+                Fork().ExecuteFrom(inst, null, depth + 1, handlerStarts);
+                for (Instruction handler = inst; handler != null; handler = handler.Next)
+                {
+                    ForkHandler(handler, depth, handlerStarts);
+                }
+                return;
+            }
             if (exception != null)
             {
                 Push(exception);
-            }
-            if (handlerStarts != null)
-            {
-                for (Instruction handler = inst; handler != null; handler = handler.Next)
-                {
-                    if (handlerStarts.ContainsKey(handler.Offset))
-                    {
-                        // A finally or fault block leaves the exception unread below its own values.
-                        Fork().ExecuteFrom(handler, new DataPiece(), depth + 1, null);
-                    }
-                }
             }
 
             Dictionary<int, bool> jumpsTaken = new Dictionary<int, bool>();
             while (inst != null)
             {
                 Log(inst, "{0}", inst.Operand);
+                if (inst.Next != null)
+                {
+                    ForkHandler(inst.Next, depth, handlerStarts);
+                }
                 Instruction next = inst.Next;
                 switch (inst.OpCode.Code)
                 {
@@ -113,7 +117,7 @@ namespace Melviren.UpdateDictionary.AssemblyScan
                         for (int i = 0; i < targets.Length; i++)
                         {
                             // Offsets inside the switch instruction itself: no other branch has them.
-                            ForkOnce(inst.Offset + 1 + i, targets[i], depth);
+                            ForkOnce(inst.Offset + 1 + i, targets[i], depth, handlerStarts);
                         }
                         break;
                     case Code.Ret:
@@ -126,7 +130,7 @@ namespace Melviren.UpdateDictionary.AssemblyScan
                         PopAndPush(inst);
                         if (inst.OpCode.FlowControl == FlowControl.Cond_Branch)
                         {
-                            ForkOnce(inst.Offset, (Instruction)inst.Operand, depth);
+                            ForkOnce(inst.Offset, (Instruction)inst.Operand, depth, handlerStarts);
                         }
                         break;
                 }
@@ -138,12 +142,25 @@ namespace Melviren.UpdateDictionary.AssemblyScan
             }
         }
 
-        private void ForkOnce(int branchKey, Instruction target, int depth)
+        private void ForkOnce(int branchKey, Instruction target, int depth, Dictionary<int, Ignored> handlerStarts)
         {
             if (!_takenBranchesSet.ContainsKey(branchKey))
             {
                 _takenBranchesSet.Add(branchKey, true);
-                Fork().ExecuteFrom(target, null, depth + 1, null);
+                Fork().ExecuteFrom(target, null, depth + 1, handlerStarts);
+            }
+        }
+
+        // Keyed below zero, where no branch offset is.
+        private void ForkHandler(Instruction handler, int depth, Dictionary<int, Ignored> handlerStarts)
+        {
+            if (handlerStarts.ContainsKey(handler.Offset) && !_takenBranchesSet.ContainsKey(-1 - handler.Offset))
+            {
+                _takenBranchesSet.Add(-1 - handler.Offset, true);
+                IlInterpreter handlerPath = Fork();
+                handlerPath._evalStack.Clear();
+                // A finally or fault block leaves the exception unread below its own values.
+                handlerPath.ExecuteFrom(handler, new DataPiece(), depth + 1, handlerStarts);
             }
         }
 

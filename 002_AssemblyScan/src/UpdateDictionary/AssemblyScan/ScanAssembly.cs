@@ -111,15 +111,19 @@ namespace Melviren.UpdateDictionary.AssemblyScan
             {
                 _visitor.OnMethodParameter(type, method, parameter, parameter.ParameterType);
             }
+            // The body first: a base type that can't be resolved must not cost its calls.
+            if (method.HasBody)
+            {
+                ScanBody(type, method, context);
+            }
             if (method.IsVirtual && !method.IsNewSlot)
             {
                 ReportOverriddenMember(type, method);
             }
-            if (!method.HasBody)
-            {
-                return;
-            }
+        }
 
+        private void ScanBody(TypeDefinition type, MethodDefinition method, string context)
+        {
             foreach (Instruction inst in method.Body.Instructions)
             {
                 switch (inst.OpCode.Code)
