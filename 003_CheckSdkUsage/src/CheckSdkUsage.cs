@@ -168,7 +168,7 @@ namespace Melviren.CheckSdkUsage
         internal DebugInfo GetDebugInfoForMethod(MethodDefinition method, string referenced, bool allowFirstInstructionCheck)
         {
             DebugInfo info = new DebugInfo();
-            if (method.Body != null && _reader != null)
+            if (method != null && method.Body != null && _reader != null)
             {
                 Dictionary<int, Instruction> instructionByOffset = new Dictionary<int, Instruction>();
                 foreach (Instruction i in method.Body.Instructions)
@@ -244,7 +244,7 @@ namespace Melviren.CheckSdkUsage
                 return new DebugInfo();
             }
             //try the constructor first.
-            DebugInfo info = GetDebugInfoForMethod(typedef.GetConstructors().First(), referenced, true);
+            DebugInfo info = GetDebugInfoForMethod(typedef.GetConstructors().FirstOrDefault(), referenced, true);
             //That failed, let's try looking the entire type.
             if (string.IsNullOrEmpty(info.document))
             {
@@ -268,7 +268,7 @@ namespace Melviren.CheckSdkUsage
         internal DebugInfo GetDebugInfoForType(TypeDefinition typedef, string referenced)
         {
             //try the constructor first.
-            DebugInfo info = GetDebugInfoForMethod(typedef.GetConstructors().First(), referenced, true);
+            DebugInfo info = GetDebugInfoForMethod(typedef.GetConstructors().FirstOrDefault(), referenced, true);
             //That failed, let's try looking the entire type.
             if (string.IsNullOrEmpty(info.document))
             {
@@ -304,7 +304,7 @@ namespace Melviren.CheckSdkUsage
 
     class LoadFrameworkTypesFromInstall : ITypeSource
     {
-        Dictionary<string, AssemblyDefinition> _assemblies = new Dictionary<string, AssemblyDefinition>();
+        Dictionary<string, List<AssemblyDefinition>> _assemblies = new Dictionary<string, List<AssemblyDefinition>>();
         Dictionary<string, bool> _decoratedNamespaceSet = new Dictionary<string, bool>();
         Dictionary<string, bool> _internalNamespaceSet = new Dictionary<string, bool>();
         DefaultAssemblyResolver _resolver = new DefaultAssemblyResolver();
@@ -328,7 +328,16 @@ namespace Melviren.CheckSdkUsage
             }
             foreach (TypeDefinition def in definition.MainModule.Types)
             {
-                _assemblies[def.Namespace] = definition;
+                List<AssemblyDefinition> assemblies;
+                if (!_assemblies.TryGetValue(def.Namespace, out assemblies))
+                {
+                    assemblies = new List<AssemblyDefinition>();
+                    _assemblies[def.Namespace] = assemblies;
+                }
+                if (!assemblies.Contains(definition))
+                {
+                    assemblies.Add(definition);
+                }
                 bool isDecoratedNamespace = _decoratedNamespaceSet.ContainsKey(def.Namespace);
                 bool isInternalNamespace = _internalNamespaceSet.ContainsKey(def.Namespace);
                 if (!isDecoratedNamespace && !isInternalNamespace)
@@ -362,21 +371,30 @@ namespace Melviren.CheckSdkUsage
 
         public TypeDefinition OpenType(string ns, string type)
         {
-            AssemblyDefinition assembly = _assemblies[ns];
-            foreach (TypeDefinition t in assembly.MainModule.Types)
-            {                
-                if (t.Namespace == ns && t.Name == type)
-                    return t;
-                if (t.FullName == ns + "." + type || t.FullName == type)
-                    return t;
+            foreach (AssemblyDefinition assembly in _assemblies[ns])
+            {
+                foreach (TypeDefinition t in assembly.MainModule.Types)
+                {                
+                    if (t.Namespace == ns && t.Name == type)
+                        return t;
+                    if (t.FullName == ns + "." + type || t.FullName == type)
+                        return t;
+                }
             }
-            throw new InvalidOperationException(string.Format("Did not find type {0}.{1} in assembly {2}", ns, type, assembly.Name));
+            throw new InvalidOperationException(string.Format("Did not find type {0}.{1} in assembly {2}", ns, type, string.Join(", ", _assemblies[ns].Select(a => a.Name.FullName))));
         }
 
         public Collection<CustomAttribute> GetAssemblyAttributes(string @namespace)
         {
-            AssemblyDefinition definition = _assemblies[@namespace];
-            return definition.CustomAttributes;
+            Collection<CustomAttribute> attributes = new Collection<CustomAttribute>();
+            foreach (AssemblyDefinition definition in _assemblies[@namespace])
+            {
+                foreach (CustomAttribute a in definition.CustomAttributes)
+                {
+                    attributes.Add(a);
+                }
+            }
+            return attributes;
         }
 
         public IAssemblyResolver GetAssemblyResolver()

@@ -1,5 +1,6 @@
 using System.IO;
 using Melviren.CheckSdkUsage;
+using Mono.Cecil;
 using SampleFramework;
 using Xunit;
 
@@ -24,6 +25,7 @@ namespace Melviren.Tests
         {
             LoadFrameworkTypesFromInstall framework = new LoadFrameworkTypesFromInstall();
             framework.Register(Run.Sample("SampleFramework.dll"));
+            framework.Register(Run.Sample("SampleFrameworkExtension.dll"));
             return new SupportLevelProvider(framework);
         }
 
@@ -41,6 +43,9 @@ namespace Melviren.Tests
             Assert.Equal(1, Check(out output, install, "/ansysinternal", Run.Sample("SampleAddin.dll")));
             Assert.DoesNotContain("Canvas.Debug", output);
             Assert.Contains("Secret.Peek", output);
+
+            TypeDefinition shape = AssemblyDefinition.ReadAssembly(Run.Sample("SampleAssembly.dll")).MainModule.GetType("SampleAssembly.IShape");
+            Assert.Null(new DebugHelper(Run.Sample("SampleAssembly.dll")).GetDebugInfoForType(shape, "SampleFramework.Canvas").document);
         }
 
         [Fact]
@@ -70,6 +75,7 @@ namespace Melviren.Tests
             SupportLevelProvider provider = Provider();
             Assert.Equal(SupportLevel.MelmedexInternal, provider.MemberSupportLevel("SampleFramework.Tools", "Go"));
             Assert.Equal(SupportLevel.FrameworkInternal, provider.TypeSupportLevel("SampleFramework.Plain"));
+            Assert.Equal(SupportLevel.FrameworkInternal, provider.TypeSupportLevel("SampleFramework.Brush"));
             Assert.Equal(SupportLevel.FrameworkInternal, provider.TypeSupportLevel("SampleFramework.Internal", "Secret"));
             Assert.Equal(SupportLevel.Sdk, provider.MemberSupportLevel("SampleFramework.Canvas", "get_Name"));
             Assert.Equal(SupportLevel.MelmedexInternal, provider.MemberSupportLevel("SampleFramework.Canvas", "add_Changed"));

@@ -113,6 +113,7 @@ namespace Melviren.Tests
             DictEntry motorhead = Find(Read(Path.Combine(dir, "mu-mo/New.ts")), "Extra.Context", "Extra text");
             Assert.Equal("Ëẍẗrä ẗëẍẗ", motorhead.Translation);
             Assert.Equal(TranslationType.Unfinished, motorhead.Type);
+            Assert.Equal(CommentType.FromCode, motorhead.CommentType);
         }
 
         [Fact]

@@ -46,6 +46,7 @@ namespace Melviren.UpdateDictionary
 			Translation = ent.Translation;
 			Type = ent.Type;
 			Comment = ent.Comment;
+			CommentType = ent.CommentType;
 			AdditionalContexts = new List<string>(ent.AdditionalContexts);
 		}
 

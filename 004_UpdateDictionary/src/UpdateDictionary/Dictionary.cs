@@ -269,7 +269,7 @@ namespace Melviren.UpdateDictionary
                 //We do string sorting to keep contexts appearing in order.
                 //They are also occasionally added near their siblings.
 				foreach (DictEntry con in currentContexts.Values) {
-					int insertIndex = 0;
+					int insertIndex = contexts.Count;
                     string conid = contextUniqueID(con);
 					
                     // Find the position for insertion

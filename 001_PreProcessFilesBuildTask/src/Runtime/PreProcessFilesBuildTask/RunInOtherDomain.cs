@@ -140,6 +140,8 @@ namespace PreProcessFilesBuildTask
             if (meth == null) {
                 meth = obj.GetType().GetMethod ("CreateAdditionalFiles");
             }
+            if (meth == null)
+                throw new MissingMethodException(fclassname + " has neither a CreateOrUpdateFiles nor a CreateAdditionalFiles method");
             object callResult;
             if (loggerObj == null) {
                 callResult = meth.Invoke(obj, new object[] { fclassname, inputFiles, outputDir });

@@ -62,7 +62,7 @@ namespace Melviren.CheckSdkUsage
         public SupportLevel TypeSupportLevel(string fullTypeName)
         {
             int indexLastDot = fullTypeName.LastIndexOf('.');
-            return this.TypeSupportLevel(fullTypeName.Substring(0, indexLastDot), fullTypeName.Substring(indexLastDot + 1));
+            return this.TypeSupportLevel(fullTypeName.Substring(0, Math.Max(indexLastDot, 0)), fullTypeName.Substring(indexLastDot + 1));
         } 
 
         public SupportLevel TypeSupportLevel(TypeDefinition typedef)
@@ -149,6 +149,10 @@ namespace Melviren.CheckSdkUsage
             }
 
             TypeDefinition typeDef = this._source.OpenType(@namespace, type);
+            if (typeDef == null)
+            {
+                throw new InvalidOperationException(string.Format("Error getting type definition for type {0} . {1}", @namespace, type));
+            }
 
             // when looking for .ctor, the first constructor is used
             if (member == ".ctor") 
@@ -286,7 +290,7 @@ namespace Melviren.CheckSdkUsage
         public SupportLevel MemberSupportLevel(string fullTypeName, string member)
         {
             int indexLastDot = fullTypeName.LastIndexOf('.');
-            return this.MemberSupportLevel(fullTypeName.Substring(0, indexLastDot), fullTypeName.Substring(indexLastDot + 1), member);
+            return this.MemberSupportLevel(fullTypeName.Substring(0, Math.Max(indexLastDot, 0)), fullTypeName.Substring(indexLastDot + 1), member);
         }
 
         public SupportLevel MemberSupportLevel(FieldDefinition field)
@@ -420,7 +424,7 @@ namespace Melviren.CheckSdkUsage
         public string GetMemberTypeNamespace(MemberInfo member)
         {
             string fn = GetMemberTypeFullName(member);
-            return fn.Substring(0, fn.LastIndexOf('.'));
+            return fn.Substring(0, Math.Max(fn.LastIndexOf('.'), 0));
         }
 
         /// <summary>
@@ -439,6 +443,10 @@ namespace Melviren.CheckSdkUsage
                     fieldDef = f;
                     break;
                 }
+            }
+            if (fieldDef == null)
+            {
+                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", fieldInfo.Name, typeDef.FullName));
             }
             return this.MemberSupportLevel(fieldDef);
         }
@@ -460,6 +468,10 @@ namespace Melviren.CheckSdkUsage
                     break;
                 }
             }
+            if (propertyDef == null)
+            {
+                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", propertyInfo.Name, typeDef.FullName));
+            }
             return this.MemberSupportLevel(propertyDef);
         }
 
@@ -479,6 +491,10 @@ namespace Melviren.CheckSdkUsage
                     eventDef = e;
                     break;
                 }
+            }
+            if (eventDef == null)
+            {
+                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", eventInfo.Name, typeDef.FullName));
             }
             return this.MemberSupportLevel(eventDef);
         }
@@ -507,6 +523,10 @@ namespace Melviren.CheckSdkUsage
                 }
             }
 
+            if (methodDef == null)
+            {
+                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", methodInfo.Name, typeDef.FullName));
+            }
             return this.MemberSupportLevel(methodDef);
         }
 
@@ -542,6 +562,10 @@ namespace Melviren.CheckSdkUsage
                     break;
                 }
             }
+            if (methodDef == null)
+            {
+                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", constructorInfo.Name, typeDef.FullName));
+            }
             return this.MemberSupportLevel(methodDef);
         }
 
@@ -557,7 +581,7 @@ namespace Melviren.CheckSdkUsage
             if (methodDefinition.Parameters.Count == parameters.Length)
             {
                 ok = true;
-                for (int i = 0; i < parameters.Length; i++)
+                for (int i = 0; ok && i < parameters.Length; i++)
                 {
                     if (parameters[i].ParameterType.FullName != null && 
                         (parameters[i].ParameterType.FullName.Replace("+", "/")

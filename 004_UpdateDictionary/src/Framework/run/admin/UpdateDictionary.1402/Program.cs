@@ -32,6 +32,12 @@ namespace Melviren.UpdateDictionary
                     return 2;
                 }
 
+                if (args.Length < 2)
+                {
+                    ShowHelp();
+                    return 2;
+                }
+
                 string basename = args[1];
 
                 FindDictStrings dictBuilder = new FindDictStrings();
@@ -140,6 +146,7 @@ namespace Melviren.UpdateDictionary
 
         public static Boolean ValidateAssemblyImage(string File)
         {
+            Stream fs = null;
             try
             {
                 FileInfo fi = new FileInfo(File);
@@ -151,7 +158,7 @@ namespace Melviren.UpdateDictionary
                 UInt32 AddrCliHeader = 0;
                 string FileName = fi.FullName;
 
-                Stream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read);
+                fs = new FileStream(FileName, FileMode.Open, FileAccess.Read);
                 BinaryReader br = new BinaryReader(fs);
 
                 fs.Position = 0x3c;
@@ -190,6 +197,13 @@ namespace Melviren.UpdateDictionary
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                if (fs != null)
+                {
+                    fs.Close();
+                }
             }
         }
 

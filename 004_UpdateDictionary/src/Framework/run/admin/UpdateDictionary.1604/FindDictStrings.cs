@@ -116,7 +116,15 @@ namespace Melviren.UpdateDictionary
                                 throw new Exception(message.ToString());
                             }
                             interp2.Log("*** Called with {0}", arg1.AsString);
-                            strings.Add(new Entry(arg1.AsString, context, null));
+                            if (calledMethod.Name == "CommentedFormat" || calledMethod.Name == "MarkAsTranslatableWithComment")
+                            {
+                                argit.MoveNext();
+                                strings.Add(new Entry(argit.Current.AsString, context, arg1.AsString));
+                            }
+                            else
+                            {
+                                strings.Add(new Entry(arg1.AsString, context, null));
+                            }
                         }
                     };
                 interp2.Verbose = true;

@@ -1,0 +1,6 @@
+namespace SampleFramework
+{
+    public class Brush
+    {
+    }
+}
