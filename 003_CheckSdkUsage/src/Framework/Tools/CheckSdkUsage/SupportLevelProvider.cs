@@ -444,11 +444,7 @@ namespace Melviren.CheckSdkUsage
                     break;
                 }
             }
-            if (fieldDef == null)
-            {
-                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", fieldInfo.Name, typeDef.FullName));
-            }
-            return this.MemberSupportLevel(fieldDef);
+            return this.MemberSupportLevel(Found(fieldDef, fieldInfo, typeDef));
         }
 
         /// <summary>
@@ -468,11 +464,7 @@ namespace Melviren.CheckSdkUsage
                     break;
                 }
             }
-            if (propertyDef == null)
-            {
-                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", propertyInfo.Name, typeDef.FullName));
-            }
-            return this.MemberSupportLevel(propertyDef);
+            return this.MemberSupportLevel(Found(propertyDef, propertyInfo, typeDef));
         }
 
         /// <summary>
@@ -492,11 +484,7 @@ namespace Melviren.CheckSdkUsage
                     break;
                 }
             }
-            if (eventDef == null)
-            {
-                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", eventInfo.Name, typeDef.FullName));
-            }
-            return this.MemberSupportLevel(eventDef);
+            return this.MemberSupportLevel(Found(eventDef, eventInfo, typeDef));
         }
 
         /// <summary>
@@ -523,11 +511,16 @@ namespace Melviren.CheckSdkUsage
                 }
             }
 
-            if (methodDef == null)
+            return this.MemberSupportLevel(Found(methodDef, methodInfo, typeDef));
+        }
+
+        private static T Found<T>(T definition, MemberInfo member, TypeDefinition typeDef) where T : class
+        {
+            if (definition == null)
             {
-                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", methodInfo.Name, typeDef.FullName));
+                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", member.Name, typeDef.FullName));
             }
-            return this.MemberSupportLevel(methodDef);
+            return definition;
         }
 
         private MethodDefinition SearchForMethod(TypeDefinition typeDef, MethodInfo methodInfo)
@@ -562,11 +555,7 @@ namespace Melviren.CheckSdkUsage
                     break;
                 }
             }
-            if (methodDef == null)
-            {
-                throw new InvalidOperationException(string.Format("Member {0} not found on type {1}", constructorInfo.Name, typeDef.FullName));
-            }
-            return this.MemberSupportLevel(methodDef);
+            return this.MemberSupportLevel(Found(methodDef, constructorInfo, typeDef));
         }
 
         /// <summary>
