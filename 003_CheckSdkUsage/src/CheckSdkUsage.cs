@@ -185,7 +185,7 @@ namespace Melviren.CheckSdkUsage
                         {
                             if (i.SequencePoint != null)
                             {
-                                info = GetInfoFromSquencePoint(i.SequencePoint);
+                                info = GetInfoFromSequencePoint(i.SequencePoint);
                             }
                             else
                             {
@@ -200,7 +200,7 @@ namespace Melviren.CheckSdkUsage
                                     {
                                         if (found.SequencePoint != null)
                                         {
-                                            info = GetInfoFromSquencePoint(found.SequencePoint);
+                                            info = GetInfoFromSequencePoint(found.SequencePoint);
                                             break;
                                         }
                                         found = found.Previous;
@@ -222,7 +222,7 @@ namespace Melviren.CheckSdkUsage
                         {
                             if (i.SequencePoint != null)
                             {
-                                info = GetInfoFromSquencePoint(i.SequencePoint);
+                                info = GetInfoFromSequencePoint(i.SequencePoint);
                             }
                         }
                     }
@@ -292,7 +292,7 @@ namespace Melviren.CheckSdkUsage
             info.column = 0;
             return info;
         }
-        DebugInfo GetInfoFromSquencePoint(SequencePoint seqPoint)
+        DebugInfo GetInfoFromSequencePoint(SequencePoint seqPoint)
         {
             DebugInfo info = new DebugInfo();
             info.document = seqPoint.Document.Url;

@@ -52,10 +52,10 @@ namespace Melviren.UpdateDictionary
 			}
 			else if (!_seenNewEntry.ContainsKey(seen))
 			{
-				DictEntry dummy = new DictEntry(seen);
-				dummy.Type = TranslationType.Unfinished;
-				_newEntries.Add(dummy);
-				_seenNewEntry.Add(dummy, true); //We don't need to know if it's current, b/c it is :-)
+				DictEntry newEntry = new DictEntry(seen);
+				newEntry.Type = TranslationType.Unfinished;
+				_newEntries.Add(newEntry);
+				_seenNewEntry.Add(newEntry, true); //We don't need to know if it's current, b/c it is :-)
 			}
 		}
 		

@@ -63,12 +63,12 @@ namespace Melviren.UpdateDictionary
                         {
                             case "Format":
                             case "MarkAsTranslatable":
-                                doit = SkipMessageProcessing(argslist, false);
+                                doit = ShouldProcessMessage(argslist, false);
                                 if (doit) { msg = argslist[0].AsString; }
                                 break;
                             case "CommentedFormat":
                             case "MarkAsTranslatableWithComment":
-                                doit = SkipMessageProcessing(argslist, true);
+                                doit = ShouldProcessMessage(argslist, true);
                                 if (doit)
                                 {
                                     comment = argslist[0].AsString;
@@ -132,7 +132,7 @@ namespace Melviren.UpdateDictionary
             }
         }
 
-        private bool SkipMessageProcessing(List<DataPiece> args, bool includeComments)
+        private bool ShouldProcessMessage(List<DataPiece> args, bool includeComments)
         {
             if (args.Count == 0) { return false; }
             if (args[0].Type != DataPiece.DataType.String)
@@ -321,10 +321,10 @@ namespace Melviren.UpdateDictionary
             {
                 strings.Add(new Entry(label.ToString(), context, getComment(attrObj)));
             }
-            object p1 = getProperty(attrObj, "Group");
-            if (p1 != null)
+            object group = getProperty(attrObj, "Group");
+            if (group != null)
             {
-                strings.Add(new Entry(p1.ToString(), context, getComment(attrObj)));
+                strings.Add(new Entry(group.ToString(), context, getComment(attrObj)));
             }
             object opts = getProperty(attrObj, "OptionLabels");
             if (opts == null && getProperty(attrObj, "Options") != null) 

@@ -39,33 +39,33 @@ namespace Melviren.UpdateDictionary.AssemblyScan
 
         public void Execute(MethodBody methodBody)
         {
-            Dictionary<int, Ignored> theDict = new Dictionary<int, Ignored>();
+            Dictionary<int, Ignored> handlerStarts = new Dictionary<int, Ignored>();
             foreach (ExceptionHandler h in methodBody.ExceptionHandlers)
             {
-                theDict.Add(h.HandlerStart.Offset, Ignored.Dummy);
+                handlerStarts.Add(h.HandlerStart.Offset, Ignored.Dummy);
             }
-            ExecuteFrom(methodBody.Instructions[0], null, 0, theDict);
+            ExecuteFrom(methodBody.Instructions[0], null, 0, handlerStarts);
         }
 
 
         private IlInterpreter Fork()
         {
-            IlInterpreter iob = new IlInterpreter();
-            iob._nextBranchId = _nextBranchId;
-            iob._branchId = _nextBranchId.Next++;
+            IlInterpreter fork = new IlInterpreter();
+            fork._nextBranchId = _nextBranchId;
+            fork._branchId = _nextBranchId.Next++;
 
-            iob._takenBranchesSet = _takenBranchesSet;
+            fork._takenBranchesSet = _takenBranchesSet;
 
-            iob._localVars = new DataPiece[_localVars.Length];
+            fork._localVars = new DataPiece[_localVars.Length];
             for (int i = 0; i < _localVars.Length; i++)
             {
                 if (_localVars[i] != null)
                 {
-                    iob._localVars[i] = _localVars[i].Clone();
+                    fork._localVars[i] = _localVars[i].Clone();
                 }
                 else
                 {
-                    iob._localVars[i] = null;
+                    fork._localVars[i] = null;
                 }
             }
 
@@ -78,13 +78,13 @@ namespace Melviren.UpdateDictionary.AssemblyScan
 
             // Reverse list and make stack.
             revList.Reverse();
-            iob._evalStack = new Stack<DataPiece>(revList);
+            fork._evalStack = new Stack<DataPiece>(revList);
 
-            iob.OnMethodCall = OnMethodCall;
+            fork.OnMethodCall = OnMethodCall;
 
-            iob.Verbose = this.Verbose;
+            fork.Verbose = this.Verbose;
 
-            return iob;
+            return fork;
         }
 
         private void DumpStack()
@@ -105,11 +105,11 @@ namespace Melviren.UpdateDictionary.AssemblyScan
         }
 
 
-        private DataPiece HandleMethodCall(MethodReference valueMethod, IEnumerable<DataPiece> args)
+        private DataPiece HandleMethodCall(MethodReference calledMethod, IEnumerable<DataPiece> args)
         {
             Log("Calling {0}.{1}, args:",
-                valueMethod.DeclaringType.Name,
-                valueMethod.Name);
+                calledMethod.DeclaringType.Name,
+                calledMethod.Name);
             foreach (DataPiece dp in args)
             {
                 Log("   {0}", dp);
@@ -117,7 +117,7 @@ namespace Melviren.UpdateDictionary.AssemblyScan
 
             if (OnMethodCall != null)
             {
-                OnMethodCall(valueMethod, args);
+                OnMethodCall(calledMethod, args);
             }
 
             return new DataPiece();

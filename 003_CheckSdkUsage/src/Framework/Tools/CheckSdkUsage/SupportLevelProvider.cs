@@ -332,11 +332,11 @@ namespace Melviren.CheckSdkUsage
                 // this method has is an addon or removeOn event, so get the event support level, combined with the type's.
                 // The add/remove methods are named like "add_EventName" or "remove_EventName", so snip off the add_/remove_
                 int prefixlength = method.IsAddOn ? 4 : 7; // "add_" or "remove_"
-                string propertyName = method.Name.Substring(prefixlength);
+                string eventName = method.Name.Substring(prefixlength);
                 TypeDefinition decl = _source.OpenType(method.DeclaringType.Namespace, method.DeclaringType.Name);
                 foreach (EventDefinition e in decl.Events)
                 {
-                    if (e.Name == propertyName)
+                    if (e.Name == eventName)
                     {
                         return combinedSupportLevelFromAttributes(method.DeclaringType.CustomAttributes, e.CustomAttributes);
                     }
