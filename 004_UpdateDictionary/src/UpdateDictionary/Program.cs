@@ -322,8 +322,7 @@ namespace Melviren.UpdateDictionary
 
             if (currentVersion != null)
             {
-                int currentMajor = currentVersion.Major;
-                versionDir = currentMajor.ToString() + currentVersion.Minor.ToString();
+                versionDir = currentVersion.Major.ToString() + currentVersion.Minor.ToString();
             }
 
             return versionDir;

@@ -75,8 +75,7 @@ namespace Melviren.UpdateDictionary
 
                     if (tokenizer.ClassOfToken == TokenClass.STRING)
                     {
-                        string newStr = tokenizer.Token;
-                        msgName += newStr.Trim(new char[] { '\"' });
+                        msgName += tokenizer.Token.Trim(new char[] { '\"' });
                         argWasString = true;
                     }
                     else if (tokenizer.ClassOfToken != TokenClass.BLOCK_COMMENT &&

@@ -76,8 +76,7 @@ namespace PreProcessFilesBuildTask
         public List<string> DoPreProcessStep(List<string> fileNames)
         {
             BuildConfigInfo buildInfo = new BuildConfigInfo(_projectName);
-            List<string> newFileNames = RunInOtherDomain.Run(Assembly, Class, fileNames, OutputDir, buildInfo, new MSBuildMessageReporter(Log));
-            return newFileNames;
+            return RunInOtherDomain.Run(Assembly, Class, fileNames, OutputDir, buildInfo, new MSBuildMessageReporter(Log));
         }
     }
 

@@ -44,8 +44,7 @@ namespace PreProcessFilesBuildTask
                 RunInOtherDomain runner = loader as RunInOtherDomain;
 
                 if (runner == null) {
-                    var objectString = new StringBuilder();
-                    throw new TypeLoadException("incorrect type.  Object is " + loader.ToString() + " (of type " + loader.GetType () + ")\n" + objectString.ToString());
+                    throw new TypeLoadException("incorrect type.  Object is " + loader.ToString() + " (of type " + loader.GetType () + ")\n");
                 }
 
                 ret = runner.RunHelper(assPath, fclassname, inputFiles, outputDir, buildInfo, reporter);
@@ -130,9 +129,7 @@ namespace PreProcessFilesBuildTask
         }
 
         private static List<string> invokeBuildTimeProcessor(List<string> inputFiles, string outputDir, IBuildTimeFileProcessor processor, BuildConfigInfo buildInfo, IMessageReporter reporter) {
-            var createdFiles = processor.CreateOrUpdateFiles(outputDir, inputFiles, buildInfo, reporter);
-
-            return createdFiles;
+            return processor.CreateOrUpdateFiles(outputDir, inputFiles, buildInfo, reporter);
         }
 
         private static List<string> invokeWithKnownMethodName(string fclassname, List<string> inputFiles, string outputDir, object obj, object loggerObj) {

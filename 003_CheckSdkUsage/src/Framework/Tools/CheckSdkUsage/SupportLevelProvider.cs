@@ -72,9 +72,7 @@ namespace Melviren.CheckSdkUsage
                 return SupportLevel.FrameworkInternal;
             }
 
-            var csl = this.combinedSupportLevelFromAttributes(typedef.CustomAttributes);
-
-           return csl;
+            return this.combinedSupportLevelFromAttributes(typedef.CustomAttributes);
         }
 
          public SupportLevel TypeSupportLevel(TypeReference typeref)
@@ -96,7 +94,7 @@ namespace Melviren.CheckSdkUsage
                 SupportLevel level = SupportLevel.FrameworkInternal;
                 foreach (CustomAttribute attr in customAttributeCollection)
                 {
-                    if (IsPublishedAttribute((attr)))
+                    if (IsPublishedAttribute(attr))
                     {
                         if (attr.Fields.Any(f => f.Name == "Level"))
                         {
@@ -300,9 +298,7 @@ namespace Melviren.CheckSdkUsage
                 return SupportLevel.FrameworkInternal;
             }
             
-            SupportLevel fieldSupportLevel = combinedSupportLevelFromAttributes(field.DeclaringType.CustomAttributes, field.CustomAttributes);
-
-            return fieldSupportLevel;
+            return combinedSupportLevelFromAttributes(field.DeclaringType.CustomAttributes, field.CustomAttributes);
         }
 
         public SupportLevel MemberSupportLevel(MethodDefinition method)
