@@ -170,7 +170,7 @@ namespace Melviren.UpdateDictionary
 
                 Magic = br.ReadUInt16();
                 if (Magic != 0x10B) { fIs32Bit = false; }
-                if (!fIs32Bit && Magic != 0x20B) { fs.Close(); return false; }
+                if (!fIs32Bit && Magic != 0x20B) { return false; }
 
                 if (fIs32Bit)
                 {
@@ -191,7 +191,6 @@ namespace Melviren.UpdateDictionary
                 {
                     isManaged = false;
                 }
-                fs.Close();
                 return isManaged;
             }
             catch (Exception)
